@@ -105,9 +105,7 @@ namespace Google.Play.Games.CrashReport
 
             var stopPos = Array.IndexOf(buf, (byte)0);
 
-            // A result of one character or less is treated as empty as well, not only a result of
-            // zero characters.
-            if (stopPos <= 1)
+            if (stopPos <= 0)
                 return "";
 
             return encoding.GetString(buf, 0, stopPos);

@@ -218,6 +218,11 @@ namespace Google.Play.Games.CrashReport.Tests
             var pipeName = Register();
 
             Assert.Equal(pipeName, _reporter.GetCrashIpcPipename());
+
+            // A one-character pipe name comes back whole.
+            File.WriteAllText(Path.Combine(Database, "pipe"), "p");
+            Assert.True(_reporter.AttachToExistingHandler(_handler, "p", _product, "1.2.3"));
+            Assert.Equal("p", _reporter.GetCrashIpcPipename());
         }
 
         [Fact]
