@@ -127,13 +127,13 @@ namespace Google.Play.Games.CrashReport
                                        CrashReportingDll);
             if (!File.Exists(dllPath))
             {
-                _log.Error($"{"Couldn't find crash interop library, fall back to run without crash reporting."}");
+                _log.Error($"Couldn't find crash interop library, fall back to run without crash reporting.");
                 throw new InvalidOperationException("Couldn't find crash interop library, fall back to run without crash reporting.");
             }
 
             if (!File.Exists(crashpadHandlerExePath))
             {
-                _log.Error($"{"Couldn't find crashpad executable, not register crash reporting."}");
+                _log.Error($"Couldn't find crashpad executable, not register crash reporting.");
                 throw new InvalidOperationException("Couldn't find crashpad executable, not register crash reporting.");
             }
 
