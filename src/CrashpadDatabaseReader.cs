@@ -109,8 +109,7 @@ namespace Google.Play.Games.CrashReport
                     {
                         var raw = new RawRecord();
                         
-                        var uuidBytes = br.ReadBytes(16);
-                        raw.Uuid = new Guid(uuidBytes);
+                        raw.Uuid = new Guid(br.ReadBytes(16));
                         
                         raw.FilePathIndex = br.ReadUInt32();
                         raw.IdIndex = br.ReadUInt32();
